@@ -241,6 +241,8 @@ namespace UnityEngine
             return all.Length > 0 ? all[0] : default;
         }
 
+        public static GameObject Find(string name) => s_all.Find(g => !g.m_destroyed && g.name == name && g.activeInHierarchy);
+
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
