@@ -26,7 +26,7 @@ public class Vagon : MonoBehaviour, Interactable, Hoverable
     public float m_spring = 5000f;
     public float m_springDamping = 1000f;
     public float m_baseMass = 20f;
-    public float m_playerExtraPullMass = 0f;
+    public float m_playerExtraPullMass = 50f;
     public float m_detachDistance = 2f;
     public float m_itemWeightMassFactor = 1f;
     public LineRenderer m_lineRenderer;
@@ -80,13 +80,14 @@ public class Vagon : MonoBehaviour, Interactable, Hoverable
         m_attachJoin.connectedBody = go.GetComponent<Rigidbody>();
         m_attachedObject = go;
         m_nview.GetZDO().Set(ZDOVars.s_attachJointHash, true);
-        UpdateMass();
+        go.GetComponent<Character>()?.SetExtraMass(m_playerExtraPullMass);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void Detach()
     {
         if ((object)m_attachJoin != null && m_attachJoin != null) Destroy(m_attachJoin);
+        if (m_attachedObject != null) m_attachedObject.GetComponent<Character>()?.SetExtraMass(0);
         m_attachJoin = null;
         m_attachedObject = null;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_attachJointHash, false);
@@ -109,8 +110,7 @@ public class Vagon : MonoBehaviour, Interactable, Hoverable
         float load = 0;
         if (m_container != null && m_container.GetInventory() != null)
             foreach (ItemDrop.ItemData it in m_container.GetInventory().GetAllItems()) load += it.GetWeight();
-        float extra = m_attachedObject != null && m_attachedObject.GetComponent<Player>() != null ? m_playerExtraPullMass : 0;
-        SetMass(m_baseMass + load * m_itemWeightMassFactor + extra);
+        SetMass(m_baseMass + load * m_itemWeightMassFactor);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -262,6 +262,9 @@ public static class World
         capsule.center = new Vector3(0, radius, 0);
         Character c = go.AddComponent<Character>();
         c.m_name = label;
+        c.m_walkSpeed = 2f;
+        c.m_speed = 5f;
+        c.m_runSpeed = 9f;
         go.AddComponent<Tameable>();
         if (monster) go.AddComponent<MonsterAI>(); else go.AddComponent<AnimalAI>();
         return go;
