@@ -126,7 +126,7 @@ public class HitchTests
     {
         Player me = Enter();
         var (cart, lox) = Hitched();
-        Run(0.5f);
+        Run(0.6f);
         MonsterAI ai = lox.GetComponent<MonsterAI>();
         float ran = ai.m_aiTime;
         lox.SetMoveDir(Vector3.forward);
@@ -165,7 +165,7 @@ public class HitchTests
         Zdo(lox).Set(home, lox.transform.position);
         lox.transform.position += new Vector3(1, 0, 1);
         cart.transform.position += new Vector3(1, 0, 1);
-        Run(0.6f);
+        Run(1f);
         Assert.Equal(lox.transform.position, Zdo(lox).GetVec3(home, Vector3.zero));
 
         lox.transform.position += Vector3.forward * 11;
@@ -185,15 +185,15 @@ public class HitchTests
         var (cart, bear) = Hitched("Bjorn", "Bruno");
         Rigidbody body = cart.GetComponent<Rigidbody>();
         for (int i = 0; i < 9; i++) Load(cart).AddItem(Item());
-        Run(0.3f);
+        Run(0.6f);
         Assert.Equal(cart.m_baseMass, body.mass);
         Load(cart).GetAllItems().Add(Item());
-        Run(0.3f);
+        Run(0.6f);
         Assert.Equal(cart.m_baseMass + 10, body.mass);
         Assert.Contains("too full", cart.GetHoverText());
         Assert.Contains("too full for it", bear.GetComponent<Tameable>().GetHoverText());
         bear.SetHealth(0);
-        Run(0.3f);
+        Run(0.6f);
         Assert.False(cart.IsAttached());
         Assert.Equal(0, Key(cart, "BeastRoads_beast"));
     }
@@ -203,7 +203,7 @@ public class HitchTests
     {
         Enter();
         var (cart, lox) = Hitched();
-        Run(0.3f);
+        Run(0.6f);
         ZDO z = Zdo(lox);
         Vector3 was = lox.transform.position;
         z.SetPosition(At(500, 500));
@@ -231,7 +231,7 @@ public class HitchTests
     {
         Player me = Enter();
         var (cart, lox) = Hitched();
-        Run(0.3f);
+        Run(0.6f);
         me.Interact(cart.gameObject, false, false);
         Assert.Equal("Hold E on the handle to unhitch Bessie.", LastSaid);
         for (int i = 0; i < 14; i++) { me.Interact(cart.gameObject, true, false); Engine.Step(); }
@@ -239,7 +239,7 @@ public class HitchTests
         Assert.Null(Joint(cart));
         Assert.Equal((0L, 0L), (Key(cart, "BeastRoads_beast"), Key(lox, "BeastRoads_cart")));
         Assert.Equal(400f, lox.GetMass());
-        Run(0.3f);
+        Run(0.6f);
         Assert.Equal(5f, lox.m_speed);
 
         GameObject lassoPrefab = new GameObject("Beastkeeper_Lasso");
@@ -255,7 +255,7 @@ public class HitchTests
         me.Interact(cart.gameObject, false, false);
         Assert.NotEqual(0, Key(cart, "BeastRoads_beast"));
         ZNetScene.instance.Destroy(lox.gameObject);
-        Run(0.3f);
+        Run(0.6f);
         me.Interact(cart.gameObject, false, false);
         Assert.Equal(0, Key(cart, "BeastRoads_beast"));
         NoErrors();

@@ -103,9 +103,8 @@ public class SignTests
         ford.transform.position = At(6, 2);
         Run(3.1f);
         Assert.Equal(At(6, 2), Minimap.instance.m_pins.Single().m_pos);
-        Store.ForgetSign(ford.Id);
-        Pins.Refresh();
-        Engine.Step();
+        ZNetScene.instance.Destroy(ford.gameObject);
+        Run(1.1f);
         Assert.Empty(Minimap.instance.m_pins);
     }
 

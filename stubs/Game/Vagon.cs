@@ -196,9 +196,8 @@ public class Inventory
     /// <summary>Puts the item in the first free slot.</summary>
     public bool AddItem(ItemDrop.ItemData item)
     {
-        if (!HaveEmptySlot()) return false;
         Vector2i slot = FindEmptySlot(true);
-        return slot.x >= 0 && AddItem(item, slot);
+        return slot.x >= 0 && HaveEmptySlot() && AddItem(item, slot);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
