@@ -15,11 +15,16 @@ static class Harness
 
     public static Player Me => Player.m_localPlayer;
 
-    public static Player Enter(long world = 1, long playerId = 1001)
+    static long s_player = 1000;
+
+    /// <summary>Enters a world with a new character, unless one is named.</summary>
+    public static Player Enter(long world = 1, long playerId = 0)
     {
+        if (playerId == 0) playerId = ++s_player;
         Plugin.Enabled.Value = true;
         Plugin.DetailedLog.Value = false;
         Engine.Errors.Clear();
+        Roads.Cancel(null);
         Player p = World.Enter(world, playerId);
         Engine.Step();
         return p;
@@ -29,7 +34,7 @@ static class Harness
 
     public static Vector3 At(float x, float z) => new Vector3(x, World.GroundHeight, z);
 
-    public static List<string> Said => MessageHud.instance.m_messages.Select(m => m.text).ToList();
+    public static List<string> Said => MessageHud.instance.m_messages.Where(m => m.type == MessageHud.MessageType.Center).Select(m => m.text).ToList();
     public static string LastSaid => Said.LastOrDefault();
 
     /// <summary>A road sign built at a place, facing +z, named through its sign text.</summary>
@@ -48,6 +53,25 @@ static class Harness
         z.Set(ZDOVars.s_tamed, tamed);
         z.Set(ZDOVars.s_tamedName, name);
         return c;
+    }
+
+    /// <summary>What the player sees in the windows and HUD lines drawn in the last frame.</summary>
+    public static List<string> Shown => GUI.Drawn.ToList();
+
+    /// <summary>The player clicks a button by its text and a frame passes.</summary>
+    public static void Click(string button)
+    {
+        GUI.Click(button);
+        Engine.Step();
+    }
+
+    /// <summary>The player rides the animal and its cart along by a step, then a quarter second passes.</summary>
+    public static void Ride(Character beast, Component cart, Vector3 step)
+    {
+        beast.transform.position += step;
+        cart.transform.position += step;
+        Me.transform.position = beast.transform.position + Vector3.up;
+        Run(0.25f);
     }
 
     public static void NoErrors() => Assert.Empty(Engine.Errors);

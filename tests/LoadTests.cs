@@ -47,9 +47,9 @@ public class LoadTests
         Harness.Sign(Harness.At(3, 3), "Ford");
         Harness.Run(2f);
         Assert.Empty(Store.Signs());
-        Assert.DoesNotContain("Road sign found: Ford", Harness.Said);
+        Assert.Empty(MessageHud.instance.m_messages);
         Plugin.Enabled.Value = true;
         Harness.Run(2f);
-        Assert.Contains("Road sign found: Ford", Harness.Said);
+        Assert.Contains((MessageHud.MessageType.TopLeft, "Road sign found: Ford"), MessageHud.instance.m_messages);
     }
 }
