@@ -177,6 +177,15 @@ namespace BeastRoads
                 _near.Add(card);
             }
 
+            _known.Clear();
+            // The player's animals that aren't near, each of which may be called here.
+            foreach (BeastRec b in Store.Beasts().Values)
+            {
+                if (near.Contains(b.Id)) continue;
+                string why = Deliveries.CanCall(sign, b);
+                _known.Add(new Card { Rec = b, Prefab = b.Prefab, Title = b.Name, Line = "Registered at " + b.SignName, CanCall = why == null, Why = why ?? "" });
+            }
+
             _waiting.Clear();
             // Read once per refresh. Any non-null reason blocks every delivery at this sign.
             string cannot = Ring.Why;
@@ -331,6 +340,13 @@ namespace BeastRoads
             if (_near.Count == 0) GUILayout.Label("No tamed lox, bear or asksvin near this sign.", _small);
             for (int i = 0; i < _near.Count; i++) DrawCard(p, sign, _near[i]);
 
+            if (_known.Count > 0)
+            {
+                GUILayout.Space(6);
+                GUILayout.Label("Your animals at other signs", _head);
+                for (int i = 0; i < _known.Count; i++) DrawCard(p, sign, _known[i]);
+            }
+
             if (_away.Count > 0)
             {
                 GUILayout.Space(6);
@@ -387,6 +403,11 @@ namespace BeastRoads
             {
                 if (GUILayout.Button("Receive delivery", k.CanReceive ? _button : _buttonOff, GUILayout.Height(28)))
                     if (k.CanReceive) { Deliveries.Receive(p, sign, k.Parcel); _nextCheck = 0; }
+            }
+            else if (k.Rec != null)
+            {
+                if (GUILayout.Button("Call here", k.CanCall ? _button : _buttonOff, GUILayout.Height(28)))
+                    if (k.CanCall) { Deliveries.Call(p, sign, k.Rec); _nextCheck = 0; }
             }
             GUILayout.EndVertical();
             GUILayout.EndHorizontal();
@@ -475,13 +496,15 @@ namespace BeastRoads
         }
 
         static readonly List<Card> _near = new List<Card>();
+        static readonly List<Card> _known = new List<Card>();
         static readonly List<Card> _away = new List<Card>();
         static readonly List<Card> _waiting = new List<Card>();
         static readonly List<string> _roads = new List<string>();
 
         /// <summary>
-        /// One row in a list. Beast is set for animals near the sign and Parcel for deliveries
-        /// here. Cards for parcels elsewhere have neither and get no buttons.
+        /// One row in a list. Beast is set for animals near the sign, Rec for the player's animals
+        /// elsewhere and Parcel for deliveries here. Cards for parcels elsewhere have none of them
+        /// and get no buttons.
         /// </summary>
         sealed class Card
         {

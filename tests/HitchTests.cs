@@ -135,8 +135,12 @@ public class HitchTests
         Assert.Equal(Vector3.zero, (Vector3)AccessTools.Field(typeof(Character), "m_moveDir").GetValue(lox));
         Assert.Equal((4f, 4f, 4f), (lox.m_walkSpeed, lox.m_speed, lox.m_runSpeed));
         Zdo(lox).Set("Beastkeeper_rider".GetStableHashCode(), me.GetPlayerID());
-        Run(0.5f);
+        Plugin.DetailedLog.Value = true;
+        lox.SetMoveDir(Vector3.forward);
+        Run(1f);
+        Plugin.DetailedLog.Value = false;
         Assert.True(ai.m_aiTime > ran);
+        Assert.Contains(BepInEx.Logging.Logger.Lines, l => l.Contains("[hitch] STUCK: Lox(Clone) wants to move"));
 
         LineRenderer[] ropes = cart.GetComponentsInChildren<LineRenderer>().Where(l => l.name.StartsWith("BeastRoads_rope")).ToArray();
         Assert.Equal(2, ropes.Length);
