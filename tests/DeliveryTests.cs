@@ -68,6 +68,34 @@ public class DeliveryTests
     }
 
     [Fact]
+    public void SendRefusals()
+    {
+        Enter();
+        var (ford, mill, hill) = Network();
+        var (cart, lox, id) = RegisteredAtFord(ford);
+        Assert.Null(Deliveries.CanSend(Me, ford, lox));
+        Me.transform.position = At(0, -8);
+        Assert.Equal("Come closer to the sign.", Deliveries.CanSend(Me, ford, lox));
+        Me.transform.position = At(0, 0);
+        Zdo(lox).Set("Beastkeeper_rider".GetStableHashCode(), Me.GetPlayerID());
+        Assert.Equal("Get off it first.", Deliveries.CanSend(Me, ford, lox));
+        Zdo(lox).Set("Beastkeeper_rider".GetStableHashCode(), 0L);
+        lox.transform.position = At(8, 9);
+        Assert.Equal("Bring it into the circle in front of the sign.", Deliveries.CanSend(Me, ford, lox));
+        Hitch.Unhitch(Me, lox);
+        lox.transform.position = At(0, 9);
+        Assert.Equal("Hitch it to a cart first.", Deliveries.CanSend(Me, ford, lox));
+        RoadSign dale = RoadSign.All.Single(r => r.Name == "Dale");
+        var (full, bear) = Hitched("Bjorn", "Bruno", At(-20, 5.5f));
+        Run(0.6f);
+        Me.transform.position = At(-20, 0);
+        Deliveries.Register(Me, dale, bear);
+        Assert.Equal("No road leads from this sign to a sign you know yet.", Deliveries.CanSend(Me, dale, bear));
+        for (int i = 0; i < 10; i++) Cart(full).GetAllItems().Add(Item());
+        Assert.Equal("The cart is too full for it (10 / 9 slots).", Deliveries.CanSend(Me, dale, bear));
+    }
+
+    [Fact]
     public void ReceiveRecreatesTheAnimalHitchedToItsCart()
     {
         Enter();
