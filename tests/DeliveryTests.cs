@@ -64,6 +64,9 @@ public class DeliveryTests
         BeastRec rec = Store.Beasts()[id];
         Assert.Equal(hill.Id, rec.Sign);
         Assert.Equal(parcel.Arrive, rec.ArriveMs);
+        Open(ford);
+        Assert.Contains("On the way to other signs", Shown);
+        Assert.Contains("To Hill, from Ford, with a cart", Shown);
         NoErrors();
     }
 

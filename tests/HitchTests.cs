@@ -151,6 +151,9 @@ public class HitchTests
         Assert.True(body.Contains(ropes[0].GetPosition(9)) && body.Contains(ropes[1].GetPosition(9)));
         Assert.False(cart.m_lineRenderer.enabled);
 
+        Collider board = Sign(At(4, 4), "Ford").GetComponentInChildren<Collider>();
+        Run(0.3f);
+        Assert.True(Physics.GetIgnoreCollision(board, cart.GetComponent<Collider>()) && Physics.GetIgnoreCollision(board, lox.GetComponent<Collider>()));
         Assert.True(cart.IsAttached());
         Vagon.DetachAll();
         Assert.True(cart.IsAttached());
