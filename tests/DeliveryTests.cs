@@ -120,7 +120,7 @@ public class DeliveryTests
         Assert.Contains("Arrived", Shown);
         Assert.Contains("There is no stone road in the area.", Shown);
         Pave(40, 3, 15);
-        Run(0.6f);
+        Run(1f);
         Click("Receive delivery");
         Assert.Equal("Bessie arrived at Hill with the cart.", LastSaid);
         Assert.Empty(Parcels.All());

@@ -15,11 +15,12 @@ static class Harness
 
     public static Player Me => Player.m_localPlayer;
 
-    static long s_player = 1000;
+    static long s_player = 1000, s_world = 100;
 
-    /// <summary>Enters a world with a new character, unless one is named.</summary>
-    public static Player Enter(long world = 1, long playerId = 0)
+    /// <summary>Enters a new world with a new character, unless they are named.</summary>
+    public static Player Enter(long world = 0, long playerId = 0)
     {
+        if (world == 0) world = ++s_world;
         if (playerId == 0) playerId = ++s_player;
         Plugin.Enabled.Value = true;
         Plugin.DetailedLog.Value = false;

@@ -40,7 +40,7 @@ public class SignPieceTests
         other.CopyOtherDB(first);
         HammerHoldsRoadSignOnce(other);
 
-        Harness.Enter(2);
+        Harness.Enter();
         HammerHoldsRoadSignOnce(ObjectDB.instance);
         Harness.NoErrors();
     }

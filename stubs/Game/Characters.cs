@@ -169,7 +169,6 @@ public class AnimalAI : BaseAI
 
 public class HitData
 {
-    public float m_damage;
     public Character m_attacker;
     public Character GetAttacker() => m_attacker;
 }

@@ -93,7 +93,6 @@ public class ZPackage
     public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
 
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int Size() => (int)m_stream.Length;
     public byte[] GetArray() => m_stream.ToArray();
     public string GetBase64() => Convert.ToBase64String(GetArray());
 }
@@ -194,6 +193,13 @@ public class ZDOMan
     readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
 
     public ZDOMan(long sessionID) { s_sessionID = sessionID; }
+
+    /// <summary>The world is loaded again in a new session, which takes over its objects.</summary>
+    public void Resume(long sessionID)
+    {
+        s_sessionID = sessionID;
+        foreach (ZDO z in m_objectsByID.Values) z.SetOwner(sessionID);
+    }
     public static long GetSessionID() => s_sessionID;
     public IEnumerable<ZDO> All() => new List<ZDO>(m_objectsByID.Values);
 
@@ -204,8 +210,6 @@ public class ZDOMan
         m_objectsByID[z.m_uid] = z;
         return z;
     }
-
-    public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
 
     public void DestroyZDO(ZDO z)
     {

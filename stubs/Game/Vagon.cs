@@ -218,13 +218,6 @@ public class Inventory
         return true;
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        if (!m_inventory.Remove(item)) return false;
-        Changed();
-        return true;
-    }
-
     void Changed() => m_onChanged?.Invoke();
 
     internal byte[] Save()

@@ -158,12 +158,16 @@ public static class World
 {
     public const float GroundHeight = 40f;
     static readonly Dictionary<long, Dictionary<string, string>> s_saved = new Dictionary<long, Dictionary<string, string>>();
+    static readonly Dictionary<long, ZDOMan> s_worlds = new Dictionary<long, ZDOMan>();
     static long s_session = 7000;
 
+    /// <summary>Enters a world; one entered before comes back with its objects, now owned by this session.</summary>
     public static Player Enter(long worldUid = 1, long playerId = 1001, string playerName = "Tester", bool server = true)
     {
         Exit();
-        ZDOMan.instance = new ZDOMan(++s_session);
+        if (s_worlds.TryGetValue(worldUid, out ZDOMan zdos)) zdos.Resume(++s_session);
+        else s_worlds[worldUid] = zdos = new ZDOMan(++s_session);
+        ZDOMan.instance = zdos;
         ZRoutedRpc.instance = new ZRoutedRpc();
         var holder = new GameObject("_Prefabs");
         holder.SetActive(false);

@@ -10,7 +10,7 @@ namespace UnityEngine
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum CursorLockMode { None, Locked, Confined }
-    public enum KeyCode { None = 0, Escape = 27, E = 101 }
+    public enum KeyCode { None = 0, Escape = 27 }
 
     public class RectOffset
     {
@@ -47,7 +47,6 @@ namespace UnityEngine
     public class GUIContent
     {
         public static readonly GUIContent none = new GUIContent();
-        public string text = "";
     }
 
     public class GUISkin
@@ -90,7 +89,6 @@ namespace UnityEngine
 
         public static void Label(Rect r, string text, GUIStyle style) => Drawn.Add(text);
         public static void Box(Rect r, GUIContent content, GUIStyle style) { }
-        public static bool Button(Rect r, string text, GUIStyle style) => Pressed(text);
         public static void DrawTextureWithTexCoords(Rect r, Texture image, Rect texCoords) { }
     }
 

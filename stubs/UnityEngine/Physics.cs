@@ -100,10 +100,7 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public float mass = 1f;
-        public bool isKinematic;
-        public bool useGravity = true;
         public Vector3 linearVelocity;
-        public Vector3 angularVelocity;
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
     }

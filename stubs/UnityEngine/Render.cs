@@ -20,7 +20,6 @@ namespace UnityEngine
     public class Material : Object
     {
         public Shader shader;
-        public Color color = Color.white;
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
     }
 
@@ -35,7 +34,6 @@ namespace UnityEngine
         readonly Color[] m_pixels;
         public Texture2D(int width, int height) { this.width = width; this.height = height; m_pixels = new Color[width * height]; }
         public void SetPixel(int x, int y, Color c) => m_pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => m_pixels[y * width + x];
         public void Apply() { }
     }
 
