@@ -296,6 +296,8 @@ public class ZNetScene : MonoBehaviour
     /// <summary>How far from the local player objects are loaded, in metres on the ground.</summary>
     public float m_activeArea = 80f;
     [NonSerialized] Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    [NonSerialized] Vector3 m_loadedAround;
+    [NonSerialized] bool m_loaded;
     [NonSerialized] internal readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -320,34 +322,39 @@ public class ZNetScene : MonoBehaviour
         UnityEngine.Object.Destroy(go);
     }
 
-    public bool IsAreaReady(Vector3 p)
+    /// <summary>Whether every object around a point was there after the last loading pass.</summary>
+    public bool IsAreaReady(Vector3 p) => m_loaded && Near(p, m_loadedAround);
+
+    bool Near(Vector3 a, Vector3 b)
     {
-        Player me = Player.m_localPlayer;
-        if (me == null) return false;
-        Vector3 d = p - me.transform.position;
+        Vector3 d = a - b;
         d.y = 0;
         return d.magnitude < m_activeArea;
     }
 
     void Update()
     {
-        if (ZDOMan.instance == null) return;
-        // Owned objects write where they are into their ZDOs; the others follow their ZDOs.
+        Player me = Player.m_localPlayer;
+        if (ZDOMan.instance == null || me == null) return;
+        Vector3 here = me.transform.position;
+        // Owned objects write where they are into their ZDOs; those out of range unload.
         foreach (KeyValuePair<ZDO, ZNetView> kv in new List<KeyValuePair<ZDO, ZNetView>>(m_instances))
         {
             if (kv.Value == null) { m_instances.Remove(kv.Key); continue; }
             Transform t = kv.Value.transform;
             if (kv.Key.IsValid() && kv.Key.IsOwner()) { kv.Key.SetPosition(t.position); kv.Key.SetRotation(t.rotation); }
-            if (!kv.Key.IsValid() || !IsAreaReady(kv.Key.GetPosition())) { m_instances.Remove(kv.Key); UnityEngine.Object.Destroy(kv.Value.gameObject); }
+            if (!kv.Key.IsValid() || !Near(kv.Key.GetPosition(), here)) { m_instances.Remove(kv.Key); UnityEngine.Object.Destroy(kv.Value.gameObject); }
         }
         foreach (ZDO z in ZDOMan.instance.All())
         {
-            if (m_instances.ContainsKey(z) || !IsAreaReady(z.GetPosition())) continue;
+            if (m_instances.ContainsKey(z) || !Near(z.GetPosition(), here)) continue;
             GameObject prefab = GetPrefab(z.GetPrefab());
             if (prefab == null) continue;
             ZNetView.s_spawning = z;
             UnityEngine.Object.Instantiate(prefab, z.GetPosition(), z.GetRotation());
             ZNetView.s_spawning = null;
         }
+        m_loadedAround = here;
+        m_loaded = true;
     }
 }
