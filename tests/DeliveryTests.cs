@@ -31,6 +31,14 @@ public class DeliveryTests
         return (cart, lox, Beasts.Id(lox));
     }
 
+    /// <summary>"Send" on the animal's card, then the destination in its list.</summary>
+    static void SendTo(string sign)
+    {
+        Click("Send");
+        Engine.Step();
+        Click(sign);
+    }
+
     static void Walk(float x) { Me.transform.position = At(x, 0); Run(0.1f); }
 
     [Fact]
@@ -106,9 +114,7 @@ public class DeliveryTests
         var (cart, lox, id) = RegisteredAtFord(ford);
         long cartId = Key(cart, "BeastRoads_cartId");
         Cart(cart).AddItem(Item("Coal"));
-        Click("Send");
-        Engine.Step();
-        Click("Hill");
+        SendTo("Hill");
         Walk(40);
         Open(hill);
         Assert.Contains("Deliveries", Shown);
@@ -166,9 +172,7 @@ public class DeliveryTests
         Enter();
         var (ford, mill, hill) = Network();
         var (cart, lox, id) = RegisteredAtFord(ford);
-        Click("Send");
-        Engine.Step();
-        Click("Hill");
+        SendTo("Hill");
         Run(20.5f);
         Walk(20);
         Open(mill);
@@ -244,9 +248,7 @@ public class DeliveryTests
         Player me = Enter(7, 5001);
         var (ford, mill, hill) = Network();
         var (cart, lox, id) = RegisteredAtFord(ford);
-        Click("Send");
-        Engine.Step();
-        Click("Mill");
+        SendTo("Mill");
         Store.AddPending(hill.Id, ford.Id, 99f);
         long millId = mill.Id;
         Assert.Contains("BeastRoads_parcels_7", me.m_customData.Keys);

@@ -35,6 +35,9 @@ static class Harness
 
     public static Vector3 At(float x, float z) => new Vector3(x, World.GroundHeight, z);
 
+    /// <summary>Paves the terrain in a circle (blue in its paint mask).</summary>
+    public static void Pave(Vector3 at, float radius) => Heightmap.FindHeightmap(at).Paint(at, radius, new Color(0, 0, 1, 1));
+
     public static List<string> Said => MessageHud.instance.m_messages.Where(m => m.type == MessageHud.MessageType.Center).Select(m => m.text).ToList();
     public static string LastSaid => Said.LastOrDefault();
 

@@ -6,8 +6,6 @@ using static Harness;
 
 public class SignTests
 {
-    static void Pave(Vector3 at, float radius) => Heightmap.FindHeightmap(at).Paint(at, radius, new Color(0, 0, 1, 1));
-
     [Fact]
     public void PlacementRingShowsWhetherTheAreaFits()
     {

@@ -7,7 +7,7 @@ using static HitchTests;
 
 public class WindowTests
 {
-    internal static void Pave(float x, float z0, float z1) { for (float z = z0; z <= z1; z += 2) Heightmap.FindHeightmap(At(x, z)).Paint(At(x, z), 3, new Color(0, 0, 1, 1)); }
+    internal static void Pave(float x, float z0, float z1) { for (float z = z0; z <= z1; z += 2) Harness.Pave(At(x, z), 3); }
 
     internal static void Open(RoadSign s)
     {

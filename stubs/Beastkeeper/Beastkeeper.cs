@@ -12,21 +12,27 @@ namespace Beastkeeper
         internal static ZDO Zdo(Character c)
         {
             ZNetView v = c != null ? c.GetComponent<ZNetView>() : null;
-            if (v == null || !v.IsValid()) return null;
-            v.ClaimOwnership();
-            return v.GetZDO();
+            return v != null && v.IsValid() ? v.GetZDO() : null;
+        }
+
+        /// <summary>The animal's ZDO, taken over to be written.</summary>
+        internal static ZDO Own(Character c)
+        {
+            ZDO z = Zdo(c);
+            if (z != null) c.GetComponent<ZNetView>().ClaimOwnership();
+            return z;
         }
     }
 
     public static class Leash
     {
         /// <summary>Takes the animal off whoever's rope it is on.</summary>
-        public static void Release(Character c, bool quiet) => Keys.Zdo(c)?.Set(Keys.Leash, 0L);
+        public static void Release(Character c, bool quiet) => Keys.Own(c)?.Set(Keys.Leash, 0L);
 
         /// <summary>Puts a tamed animal on the player's rope.</summary>
         public static void CatchTamed(Character c, Player p)
         {
-            if (c.IsTamed()) Keys.Zdo(c)?.Set(Keys.Leash, p.GetPlayerID());
+            if (c.IsTamed()) Keys.Own(c)?.Set(Keys.Leash, p.GetPlayerID());
         }
     }
 
@@ -59,6 +65,7 @@ namespace Beastkeeper
             {
                 ZDO z = c != null && !c.IsPlayer() ? Keys.Zdo(c) : null;
                 if (z == null || z.GetLong(Keys.Leash) != user.GetPlayerID()) continue;
+                Keys.Own(c);
                 z.Set(Keys.Tie, tie.transform.position);
                 z.Set(Keys.Leash, 0L);
             }

@@ -141,11 +141,10 @@ namespace UnityEngine
 
         static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q)
         {
-            foreach (Collider c in s_all.ToArray())
+            foreach (Collider c in Collider.s_all.ToArray())
                 if (c.Live && (mask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore))
                     yield return c;
         }
-        static List<Collider> s_all => Collider.s_all;
 
         // The slab test: where a ray from outside enters the box, and through which face.
         internal static bool Hits(Bounds b, Vector3 o, Vector3 d, float max, out float t, out Vector3 normal)
