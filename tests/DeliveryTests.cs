@@ -197,9 +197,13 @@ public class DeliveryTests
         old.Set(Deliveries.BeastPkgKey, pkg.GetArray());
         old.Set(Deliveries.BeastPrefabKey, "Bjorn".GetStableHashCode());
         old.Set(Deliveries.ArriveKey, Deliveries.NowMs() - 1000);
+        old.Set(Beasts.OwnerKey, 42L);
         ZNetScene.instance.Destroy(bear.gameObject);
         ZNetScene.instance.Destroy(cart2.gameObject);
         Walk(20);
+        Deliveries.Call(Me, mill, Store.Beasts()[bearId]);
+        Assert.Equal("Someone else has registered it.", LastSaid);
+        old.Set(Beasts.OwnerKey, Me.GetPlayerID());
         Open(mill);
         GUI.Click("Call here");
         GUI.Click("Call here");
@@ -228,6 +232,11 @@ public class DeliveryTests
         Zdo(lox).Set(Beasts.SignKey, hill.Id);
         Deliveries.Call(Me, mill, rec);
         Assert.Equal("It is no longer registered at that sign.", LastSaid);
+        Zdo(lox).Set(Beasts.SignKey, ford.Id);
+        Zdo(lox).Set(Beasts.OwnerKey, 42L);
+        Deliveries.Call(Me, mill, rec);
+        Assert.Equal("Someone else has registered it.", LastSaid);
+        Assert.True(Zdo(lox).IsValid());
         Deliveries.Call(Me, mill, new BeastRec { Id = 99, Sign = ford.Id, SignName = "Ford", Name = "Ghost", Prefab = "Lox" });
         Assert.Equal("It can't be found anywhere in the world.", LastSaid);
         rec.ArriveMs = Deliveries.NowMs() + 65000;

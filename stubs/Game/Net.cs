@@ -1,6 +1,6 @@
 // Stand-in for the game's network layer, as one process that is its own server: ZDO (typed values
 // by key, prefab, position, rotation, owner), ZDOMan keeping them by ZDOID, ZPackage (a real binary
-// writer and reader), ZNet (world id, clock, server flag), ZRoutedRpc delivering to this process,
+// writer and reader), ZNet (world id, clock, server flag, peers), ZRoutedRpc delivering to this process,
 // ZNetView binding its object's ZDO, and ZNetScene holding the prefabs and keeping the loaded
 // objects in step with the ZDOs.
 using System;
@@ -39,6 +39,7 @@ public static class ZDOVars
     public static readonly int s_health = "health".GetStableHashCode();
     public static readonly int s_text = "text".GetStableHashCode();
     public static readonly int s_items = "items".GetStableHashCode();
+    public static readonly int s_playerID = "playerID".GetStableHashCode();
 }
 
 public struct ZDOID : IEquatable<ZDOID>
@@ -202,6 +203,7 @@ public class ZDOMan
     }
     public static long GetSessionID() => s_sessionID;
     public IEnumerable<ZDO> All() => new List<ZDO>(m_objectsByID.Values);
+    public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO z) ? z : null;
 
     public ZDO CreateNewZDO(Vector3 position, int prefab)
     {
@@ -225,12 +227,22 @@ public class ZNet : MonoBehaviour
     public long m_worldUID;
     /// <summary>False when this process is a client of a server elsewhere.</summary>
     public bool m_isServer = true;
+    /// <summary>The other processes connected to this one; a single-player world has none.</summary>
+    public List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
     void Awake() => instance = this;
     void OnDestroy() { if (instance == this) instance = null; }
     public double GetTimeSeconds() => Time.time;
     public bool IsServer() => m_isServer;
     public long GetWorldUID() => m_worldUID;
+    public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
+}
+
+/// <summary>A connected process: its session id and the ZDO of its player's character.</summary>
+public class ZNetPeer
+{
+    public long m_uid;
+    public ZDOID m_characterID;
 }
 
 public class ZRoutedRpc
