@@ -40,7 +40,7 @@ namespace BeastRoads
         internal static readonly int RelRotKey = "BeastRoads_relRot".GetStableHashCode();
         static readonly int ArrivedAtKey = "BeastRoads_arrivedAt".GetStableHashCode();
 
-        static readonly FieldInfo AllZdos = AccessTools.Field(typeof(ZDOMan), "m_objectsByID");
+        internal static readonly FieldInfo AllZdos = AccessTools.Field(typeof(ZDOMan), "m_objectsByID");
         static readonly MethodInfo ServerPeer = AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID");
 
         internal static GameObject Prefab()

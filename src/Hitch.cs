@@ -347,6 +347,7 @@ namespace BeastRoads
                 bid = Beasts.NewId();
                 cz.Set(CartIdKey, bid);
             }
+            Release(cz.GetLong(BeastKey), bid);
             cz.Set(BeastKey, beast);
             cz.Set(AnchorKey, anchor);
             BK.View(c).GetZDO().Set(Beasts.CartKey, bid);
@@ -399,6 +400,7 @@ namespace BeastRoads
                         if (DetachM != null) DetachM.Invoke(v, null);
                     }
                     finally { _unhitching = false; }
+                    if (c == null) Release(BeastOf(v), CartIdOf(v));
                     vv.GetZDO().Set(BeastKey, 0L);
                     vv.GetZDO().Set(AnchorKey, Vector3.zero);
                 }
@@ -411,6 +413,20 @@ namespace BeastRoads
                     if (!cv.IsOwner()) cv.ClaimOwnership();
                     cv.GetZDO().Set(Beasts.CartKey, 0L);
                 }
+            }
+        }
+
+        // A beast out of range that pulled this cart keeps the cart's id in its ZDO, and would
+        // stand hitched to nothing once back, so the id is cleared there.
+        static void Release(long beast, long cart)
+        {
+            var zdos = beast != 0 && Deliveries.AllZdos != null ? Deliveries.AllZdos.GetValue(ZDOMan.instance) as Dictionary<ZDOID, ZDO> : null;
+            if (zdos == null) return;
+            foreach (ZDO z in zdos.Values)
+            {
+                if (z == null || z.GetLong(Beasts.IdKey, 0L) != beast || z.GetLong(Beasts.CartKey, 0L) != cart) continue;
+                z.SetOwner(ZDOMan.GetSessionID());
+                z.Set(Beasts.CartKey, 0L);
             }
         }
 

@@ -230,6 +230,24 @@ public class HitchTests
         Run(0.6f);
         Assert.Equal(0, Key(cart, "BeastRoads_beast"));
         Assert.Equal(0, z.GetLong(Beasts.CartKey));
+
+        var (cart2, first) = Hitched(at: At(20, 5));
+        Run(0.6f);
+        z = Zdo(first);
+        z.SetPosition(At(500, 500));
+        Object.Destroy(first.gameObject);
+        Run(0.5f);
+        Character bear = Tamed("Bjorn", At(23, 3), "Bruno");
+        Beastkeeper.Leash.CatchTamed(bear, Me);
+        Me.Interact(cart2.gameObject, false, false);
+        Assert.Equal("Bruno is hitched to the cart. Ride it to pull the cart.", LastSaid);
+        Assert.Equal(0, z.GetLong(Beasts.CartKey));
+        z = Zdo(bear);
+        z.SetPosition(At(500, 500));
+        Object.Destroy(bear.gameObject);
+        Run(0.5f);
+        Me.Interact(cart2.gameObject, false, false);
+        Assert.Equal(0, z.GetLong(Beasts.CartKey));
         NoErrors();
     }
 
