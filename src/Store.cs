@@ -147,6 +147,8 @@ namespace BeastRoads
         internal static void SetRaw(string what, string value)
         {
             if (ZNet.instance != null) Put(what, value);
+            // The cache may hold what was replaced, so it is reloaded before its next use.
+            _for = null;
         }
 
         // --- signs

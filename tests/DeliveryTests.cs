@@ -272,6 +272,8 @@ public class DeliveryTests
         Assert.Single(Store.Pending());
         Assert.Equal("Mill", Store.Beasts()[id].SignName);
         Assert.Equal(millId, Parcels.All().Single().To);
+        Store.SetRaw("signs", "");
+        Assert.Empty(Store.Signs());
 
         back.m_customData["BeastRoads_parcels_7"] = "not a parcel list";
         Enter(7, 5001);
