@@ -470,17 +470,18 @@ namespace BeastRoads
             long me = ZDOMan.GetSessionID();
             // Who asks is told by the peer that sent the call (this server's own player for its
             // own calls), never by the call itself.
-            ZNetPeer peer = sender != me ? ZNet.instance.GetPeer(sender) : null;
+            ZNetPeer peer = ZNet.instance.GetPeer(sender);
             ZDO asker = peer != null ? ZDOMan.instance.GetZDO(peer.m_characterID) : null;
-            long askerId = sender == me ? (Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L) : asker != null ? asker.GetLong(ZDOVars.s_playerID, 0L) : 0L;
-            if (old != null)
+            long askerId = sender == me && Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : asker != null ? asker.GetLong(ZDOVars.s_playerID, 0L) : 0L;
+            ZDO found = old ?? beast;
+            if (found != null && found.GetLong(Beasts.OwnerKey, 0L) != askerId)
             {
-                if (old.GetLong(Beasts.OwnerKey, 0L) != askerId)
-                {
-                    ok = false;
-                    message = "Someone else has registered it.";
-                }
-                else if (SecondsLeft(old) > 0f)
+                ok = false;
+                message = "Someone else has registered it.";
+            }
+            else if (old != null)
+            {
+                if (SecondsLeft(old) > 0f)
                 {
                     ok = false;
                     message = "It is still on the way to " + old.GetString(ToNameKey, "its sign") + ".";
@@ -503,12 +504,7 @@ namespace BeastRoads
             }
             else if (beast != null)
             {
-                if (beast.GetLong(Beasts.OwnerKey, 0L) != askerId)
-                {
-                    ok = false;
-                    message = "Someone else has registered it.";
-                }
-                else if (beast.GetLong(Beasts.SignKey, 0L) != fromSign)
+                if (beast.GetLong(Beasts.SignKey, 0L) != fromSign)
                 {
                     ok = false;
                     message = "It is no longer registered at that sign.";
