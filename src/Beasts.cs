@@ -16,11 +16,11 @@ namespace BeastRoads
 
     internal static class Beasts
     {
+        internal const float MinTravelSeconds = 20f;
         /// <summary>
         /// Kinds are matched by exact prefab name, and only these prefabs can pull. Lox has Slots
         /// 0, so it pulls with no saddlebags.
         /// </summary>
-        internal const float MinTravelSeconds = 20f;
         private static readonly Kind[] Kinds = new Kind[]
         {
             new Kind {Prefab="Lox",     Name="Lox",     Trophy="TrophyLox",     Slots=0,  Pull=4.0f},

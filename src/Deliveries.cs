@@ -66,7 +66,7 @@ namespace BeastRoads
         internal static float TravelSeconds(Kind k, float length)
         {
             float speed = k != null && k.Pull > 0f ? k.Pull : 4f;
-            return Mathf.Max(20f, length / speed);
+            return Mathf.Max(Beasts.MinTravelSeconds, length / speed);
         }
 
         internal static string Clock(float seconds)
@@ -313,7 +313,7 @@ namespace BeastRoads
                 Plugin.Say(p, "It hasn't arrived yet.");
                 return;
             }
-            string blocked = Area.Check(s.AreaCenter, 4.5f);
+            string blocked = Area.Check(s.AreaCenter, Signs.AreaRadius);
             if (blocked != null)
             {
                 Plugin.Say(p, blocked);

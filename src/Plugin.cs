@@ -88,7 +88,7 @@ internal static class Area
         {
             // Each ring is turned by ring*0.5 steps. Rings 1 and 3 sit half a step off, and ring 2
             // a whole step, which lands on the same points as no turn.
-            float a = (k + ring * 0.5f) / n[ring] * 6.2831855f;
+            float a = (k + ring * 0.5f) / n[ring] * 2f * Mathf.PI;
             Vector3 pos = center + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * f[ring];
             // The ray starts 25 above the center's height and reaches 50 down. A miss is reported
             // as ground not yet loaded.
@@ -181,7 +181,7 @@ internal static class Ring
             fw.y = 0f;
             // The ring is centered 6 ahead of the sign being placed, with radius 4.5. It is
             // skipped when the front points almost straight up or down.
-            if (fw.sqrMagnitude > 0.001f) Show(g.transform.position + fw.normalized * 6f, 4.5f);
+            if (fw.sqrMagnitude > 0.001f) Show(g.transform.position + fw.normalized * Signs.AreaDistance, Signs.AreaRadius);
         }
         if (Time.time > _showUntil)
         {
@@ -222,7 +222,7 @@ internal static class Ring
             _sampledAt = _center;
             for (int i = 0; i < Samples; i++)
             {
-                float a = i / (float)Samples * 6.2831855f;
+                float a = i / (float)Samples * 2f * Mathf.PI;
                 Vector3 p = _center + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * _radius;
                 // The ground height is sampled at 90 points around the circle and raised 0.12 so
                 // the dashes don't sink into it.

@@ -85,7 +85,7 @@ namespace BeastRoads
             }
         }
 
-        internal Vector3 AreaCenter { get { return base.transform.position + Front * 6f; } }
+        internal Vector3 AreaCenter { get { return base.transform.position + Front * Signs.AreaDistance; } }
 
         internal Dictionary<long, float> SavedRoads()
         {

@@ -47,7 +47,7 @@ namespace BeastRoads
         internal static void ShowAhead()
         {
             if (_rec == null || _ahead == null || !_ahead.Valid) return;
-            Ring.Show(_ahead.AreaCenter, 4.5f);
+            Ring.Show(_ahead.AreaCenter, Signs.AreaRadius);
         }
 
         internal static bool RecordingFrom(long id)

@@ -278,7 +278,7 @@ namespace BeastRoads
             }
 
             // The circle the animals stop inside, so you can see where the hitch is.
-            Ring.Show(_sign.AreaCenter, 4.5f);
+            Ring.Show(_sign.AreaCenter, Signs.AreaRadius);
 
             // Refreshes at most every 0.4 s. Setting _nextCheck to 0 forces a refresh on the next
             // call.
