@@ -157,7 +157,7 @@ namespace BeastRoads
                     if (road.Key == from || road.Key == 0L || !Store.Knows(road.Key)) continue;
                     float length = best + road.Value;
                     float known;
-                    if (!dist.TryGetValue(road.Key, out known) || !(known <= length))
+                    if (!dist.TryGetValue(road.Key, out known) || length < known)
                     {
                         dist[road.Key] = length;
                         prev[road.Key] = next;
@@ -425,7 +425,7 @@ namespace BeastRoads
         static void Register()
         {
             var r = ZRoutedRpc.instance;
-            if ((object)r == null || (object)r == (object)_registeredOn) return;
+            if (r == null || r == _registeredOn) return;
             r.Register<ZPackage>(RpcCall, OnCall);
             r.Register<ZPackage>(RpcAnswer, OnAnswer);
             _registeredOn = r;

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq.Expressions;
+using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 
@@ -33,20 +35,20 @@ namespace BeastRoads
         public static int HandledFrame = -1;
 
         // Non-public members of the game, looked up once by name.
-        static readonly System.Reflection.FieldInfo JointF = AccessTools.Field(typeof(Vagon), "m_attachJoin");
-        static readonly System.Reflection.FieldInfo AttachedF = AccessTools.Field(typeof(Vagon), "m_attachedObject");
-        static readonly System.Reflection.FieldInfo InstancesF = AccessTools.Field(typeof(Vagon), "m_instances");
-        static readonly System.Reflection.FieldInfo LineF = AccessTools.Field(typeof(Vagon), "m_lineRenderer");
-        static readonly System.Reflection.FieldInfo MoveDirF = AccessTools.Field(typeof(Character), "m_moveDir");
-        static readonly System.Func<BaseAI, ZNetView> AIView = Getter();
-        static System.Func<BaseAI, ZNetView> Getter()
+        static readonly FieldInfo JointF = AccessTools.Field(typeof(Vagon), "m_attachJoin");
+        static readonly FieldInfo AttachedF = AccessTools.Field(typeof(Vagon), "m_attachedObject");
+        static readonly FieldInfo InstancesF = AccessTools.Field(typeof(Vagon), "m_instances");
+        static readonly FieldInfo LineF = AccessTools.Field(typeof(Vagon), "m_lineRenderer");
+        static readonly FieldInfo MoveDirF = AccessTools.Field(typeof(Character), "m_moveDir");
+        static readonly Func<BaseAI, ZNetView> AIView = Getter();
+        static Func<BaseAI, ZNetView> Getter()
         {
-            System.Reflection.FieldInfo f = AccessTools.Field(typeof(BaseAI), "m_nview");
+            FieldInfo f = AccessTools.Field(typeof(BaseAI), "m_nview");
             try
             {
-                System.Linq.Expressions.ParameterExpression o = System.Linq.Expressions.Expression.Parameter(typeof(BaseAI), "o");
-                return System.Linq.Expressions.Expression.Lambda<Func<BaseAI, ZNetView>>(
-                        System.Linq.Expressions.Expression.Field(o, f), o).Compile();
+                ParameterExpression o = Expression.Parameter(typeof(BaseAI), "o");
+                return Expression.Lambda<Func<BaseAI, ZNetView>>(
+                        Expression.Field(o, f), o).Compile();
             }
             catch (Exception)
             {
@@ -55,9 +57,9 @@ namespace BeastRoads
                 return x => x != null ? (ZNetView)f.GetValue(x) : null;
             }
         }
-        static readonly System.Reflection.MethodInfo DetachM = AccessTools.Method(typeof(Vagon), "Detach");
-        static readonly System.Reflection.MethodInfo SetMassM = AccessTools.Method(typeof(Vagon), "SetMass");
-        static readonly System.Reflection.MethodInfo UpdateMassM = AccessTools.Method(typeof(Vagon), "UpdateMass");
+        static readonly MethodInfo DetachM = AccessTools.Method(typeof(Vagon), "Detach");
+        static readonly MethodInfo SetMassM = AccessTools.Method(typeof(Vagon), "SetMass");
+        static readonly MethodInfo UpdateMassM = AccessTools.Method(typeof(Vagon), "UpdateMass");
 
         public static List<Vagon> Carts()
         {
@@ -551,7 +553,7 @@ namespace BeastRoads
             Unweigh(v);
             ConfigurableJoint j = Joint(v);
             // Only a joint that is still alive is destroyed.
-            if ((object)j != null && j != null) UnityEngine.Object.Destroy(j);
+            if (j != null) UnityEngine.Object.Destroy(j);
             JointF.SetValue(v, null);
             if (AttachedF != null) AttachedF.SetValue(v, null);
         }

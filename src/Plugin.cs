@@ -169,7 +169,7 @@ internal static class Ring
     }
 
     /// <summary>A road sign being built, pointing the way the game would: ahead of it.</summary>
-    static readonly System.Reflection.FieldInfo GhostF = HarmonyLib.AccessTools.Field(typeof(Player), "m_placementGhost");
+    static readonly FieldInfo GhostF = AccessTools.Field(typeof(Player), "m_placementGhost");
 
     public static void Update()
     {

@@ -18,8 +18,8 @@ namespace BeastRoads
         /// <summary>
         /// A stable hash gives the same key on every client and across restarts.
         /// </summary>
-        internal static readonly int IdKey = StringExtensionMethods.GetStableHashCode("BeastRoads_signId");
-        internal static readonly int RoadsKey = StringExtensionMethods.GetStableHashCode("BeastRoads_roads");
+        internal static readonly int IdKey = "BeastRoads_signId".GetStableHashCode();
+        internal static readonly int RoadsKey = "BeastRoads_roads".GetStableHashCode();
 
         private ZNetView _nv;
         private Sign _sign;
@@ -77,15 +77,15 @@ namespace BeastRoads
         {
             get
             {
-                Vector3 f = base.transform.TransformDirection(Signs.FrontLocal);
+                Vector3 f = transform.TransformDirection(Signs.FrontLocal);
                 f.y = 0f;
                 // A plank lying flat has a near-zero horizontal front, so transform.forward is
                 // used instead.
-                return f.sqrMagnitude < 0.001f ? base.transform.forward : f.normalized;
+                return f.sqrMagnitude < 0.001f ? transform.forward : f.normalized;
             }
         }
 
-        internal Vector3 AreaCenter { get { return base.transform.position + Front * Signs.AreaDistance; } }
+        internal Vector3 AreaCenter { get { return transform.position + Front * Signs.AreaDistance; } }
 
         internal Dictionary<long, float> SavedRoads()
         {

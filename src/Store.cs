@@ -41,12 +41,12 @@ namespace BeastRoads
         /// </summary>
         private static float P(string s)
         {
-            if (!float.TryParse(s, System.Globalization.NumberStyles.Float, Inv, out float v)) return 0f;
+            if (!float.TryParse(s, NumberStyles.Float, Inv, out float v)) return 0f;
             return v;
         }
         private static long L(string s)
         {
-            if (!long.TryParse(s, System.Globalization.NumberStyles.Integer, Inv, out long v)) return 0L;
+            if (!long.TryParse(s, NumberStyles.Integer, Inv, out long v)) return 0L;
             return v;
         }
 
@@ -182,7 +182,7 @@ namespace BeastRoads
         internal static void ForgetSign(long id)
         {
             if (!Ready()) return;
-            if (_signs.Remove(id) == false) return;
+            if (!_signs.Remove(id)) return;
             SaveSigns();
             _roads.RemoveAll(r => r.A == id || r.B == id);
             Put("roads", WriteRoads(_roads));
@@ -251,7 +251,7 @@ namespace BeastRoads
         internal static void ForgetBeast(long id)
         {
             if (!Ready()) return;
-            if (_beasts.Remove(id) == false) return;
+            if (!_beasts.Remove(id)) return;
             SaveBeasts();
         }
     }
