@@ -162,9 +162,9 @@ namespace BeastRoads
             if (inv.GetItemAt(x, y) != null) return false;
             // A move within the same inventory does not raise the count, so it may enter an open
             // slot even when full.
-            bool in_ = inv.ContainsItem(item);
+            bool alreadyIn = inv.ContainsItem(item);
             // Blocked slots refuse even items already in this inventory.
-            if (Open(inv, cap, x, y)) { if (in_ || !Full(inv, cap)) return false; }
+            if (Open(inv, cap, x, y)) { if (alreadyIn || !Full(inv, cap)) return false; }
             Tell(cap);
             return true;
         }

@@ -343,23 +343,23 @@ namespace BeastRoads
             ZDO cz = cv.GetZDO();
             // The cart's id is made once and kept across later hitches. The beast's CartKey holds
             // this cart id, not the beast's id.
-            long bid = cz.GetLong(CartIdKey);
-            if (bid == 0)
+            long cartId = cz.GetLong(CartIdKey);
+            if (cartId == 0)
             {
-                bid = Beasts.NewId();
-                cz.Set(CartIdKey, bid);
+                cartId = Beasts.NewId();
+                cz.Set(CartIdKey, cartId);
             }
-            Release(cz.GetLong(BeastKey), bid);
+            Release(cz.GetLong(BeastKey), cartId);
             cz.Set(BeastKey, beast);
             cz.Set(AnchorKey, anchor);
-            BK.View(c).GetZDO().Set(Beasts.CartKey, bid);
+            BK.View(c).GetZDO().Set(Beasts.CartKey, cartId);
             Join(v, c);
             // The mass is updated only after the keys are set, so UpdateMassPre already sees the
             // beast.
             if (UpdateMassM != null) UpdateMassM.Invoke(v, null);
             Plugin.Say(p, name + " is hitched to the cart. Ride it to pull the cart.");
             Plugin.Debug("[hitch] " + c.name + " speeds: walk " + c.m_walkSpeed.ToString("0.0") + ", jog " + c.m_speed.ToString("0.0") + ", run " + c.m_runSpeed.ToString("0.0") + " m/s");
-            Plugin.Debug("[hitch] " + c.name + " (" + beast + ") to cart " + bid + ", rear " + RearOf(c).ToString("0.00") + ", anchor " + anchor.ToString("0.00") + ", load " + Load(v, kind));
+            Plugin.Debug("[hitch] " + c.name + " (" + beast + ") to cart " + cartId + ", rear " + RearOf(c).ToString("0.00") + ", anchor " + anchor.ToString("0.00") + ", load " + Load(v, kind));
         }
 
         static void Refuse(Player p, Character c, string why)
@@ -575,18 +575,18 @@ namespace BeastRoads
 
         // A beast walks at its pulling pace while it pulls, and at its own again
         // when it does not.
-        static readonly Dictionary<Character, float[]> _speeds0 = new Dictionary<Character, float[]>();
+        static readonly Dictionary<Character, float[]> _ownSpeeds = new Dictionary<Character, float[]>();
         static readonly HashSet<Character> _pulling = new HashSet<Character>();
 
         static void HoldSpeed(Character c, Kind k)
         {
             if (k == null || k.Pull <= 0) return;
             _pulling.Add(c);
-            if (!_speeds0.ContainsKey(c))
+            if (!_ownSpeeds.ContainsKey(c))
             {
                 // The beast's own speeds are saved only once, so later ticks do not overwrite them
                 // with the pulling pace.
-                _speeds0[c] = new[] { c.m_speed, c.m_runSpeed, c.m_walkSpeed };
+                _ownSpeeds[c] = new[] { c.m_speed, c.m_runSpeed, c.m_walkSpeed };
                 Plugin.Debug("[hitch] " + c.name + " walks at " + k.Pull.ToString("0.0") +
                     " m/s while it pulls (its own: walk " + c.m_walkSpeed.ToString("0.0") +
                     ", jog " + c.m_speed.ToString("0.0") + ", run " + c.m_runSpeed.ToString("0.0") + ")");
@@ -598,9 +598,9 @@ namespace BeastRoads
 
         static void FreeSpeeds()
         {
-            if (_speeds0.Count == 0) return;
+            if (_ownSpeeds.Count == 0) return;
             List<Character> gone = null;
-            foreach (var kv in _speeds0)
+            foreach (var kv in _ownSpeeds)
             {
                 // A destroyed beast compares equal to null. It is dropped from the dictionary
                 // without any speeds being written back.
@@ -613,12 +613,12 @@ namespace BeastRoads
             {
                 if (c != null)
                 {
-                    c.m_speed = _speeds0[c][0];
-                    c.m_runSpeed = _speeds0[c][1];
-                    c.m_walkSpeed = _speeds0[c][2];
+                    c.m_speed = _ownSpeeds[c][0];
+                    c.m_runSpeed = _ownSpeeds[c][1];
+                    c.m_walkSpeed = _ownSpeeds[c][2];
                     Plugin.Debug("[hitch] " + c.name + " has its own speeds back");
                 }
-                _speeds0.Remove(c);
+                _ownSpeeds.Remove(c);
             }
         }
 
@@ -694,13 +694,13 @@ namespace BeastRoads
             // The set is emptied past 2000 entries so that it stops growing. Pairs near a cart are
             // then ignored again once.
             if (_passed.Count > 2000) _passed.Clear();
-            foreach (RoadSign part in RoadSign.All)
+            foreach (RoadSign sign in RoadSign.All)
             {
-                if (part == null || Vector3.Distance(part.transform.position, v.transform.position) > 15f) continue;
-                int key = v.GetInstanceID() * 31 + part.GetInstanceID() * 7919 + c.GetInstanceID();
+                if (sign == null || Vector3.Distance(sign.transform.position, v.transform.position) > 15f) continue;
+                int key = v.GetInstanceID() * 31 + sign.GetInstanceID() * 7919 + c.GetInstanceID();
                 if (!_passed.Add(key)) continue;
                 int pairs = 0;
-                foreach (Collider left in part.GetComponentsInChildren<Collider>())
+                foreach (Collider left in sign.GetComponentsInChildren<Collider>())
                 {
                     if (left == null || left.isTrigger) continue;
                     foreach (Collider right in v.GetComponentsInChildren<Collider>())
@@ -716,7 +716,7 @@ namespace BeastRoads
                         pairs++;
                     }
                 }
-                Plugin.Debug("[hitch] " + c.name + " and its cart pass through the road sign '" + part.Name + "' (" + pairs + " collider pairs)");
+                Plugin.Debug("[hitch] " + c.name + " and its cart pass through the road sign '" + sign.Name + "' (" + pairs + " collider pairs)");
             }
         }
 

@@ -152,11 +152,11 @@ namespace BeastRoads
                 long id = Beasts.Id(c);
                 if (id != 0) near.Add(id);
                 ZDO z = BK.Zdo(c);
-                bool here2 = at == here;
+                bool registeredHere = at == here;
                 // With no ZDO the owner name is empty. The GetLong call below only runs when the
                 // name is non-empty, so it never reads a null ZDO.
                 string fromName = z != null ? z.GetString(Beasts.OwnerNameKey, "") : "";
-                string where = here2 ? "Registered here" : at != 0 ? "Registered at " + Signs.NameOf(at) : "Not registered";
+                string where = registeredHere ? "Registered here" : at != 0 ? "Registered at " + Signs.NameOf(at) : "Not registered";
                 // " by ..." is added only when the animal is registered somewhere and its owner is
                 // not the local player.
                 if (at != 0 && fromName.Length > 0 && z.GetLong(Beasts.OwnerKey, 0L) != p.GetPlayerID()) where += " by " + fromName;
@@ -167,13 +167,13 @@ namespace BeastRoads
                 card.Line = where + "  ·  " + cartLine;
 
                 bool inArea = Signs.InArea(sign, c.transform.position);
-                card.CanRegister = !here2 && inArea;
+                card.CanRegister = !registeredHere && inArea;
                 // CanSend is decided from the null reason before it is turned into "". The circle
                 // hint below replaces only the text, never the flag.
                 card.Why = Deliveries.CanSend(p, sign, c);
                 card.CanSend = card.Why == null;
                 if (card.Why == null) card.Why = "";
-                if (!here2 && !inArea) card.Why = "Bring it into the circle in front of the sign to register it here.";
+                if (!registeredHere && !inArea) card.Why = "Bring it into the circle in front of the sign to register it here.";
                 _near.Add(card);
             }
 
@@ -447,9 +447,9 @@ namespace BeastRoads
                     if (road)
                     {
                         Character c = k.Beast;
-                        Vagon carting = Hitch.CartOf(c);
+                        Vagon cart = Hitch.CartOf(c);
                         Close();
-                        Deliveries.Send(p, sign, c, carting, d.Id, len);
+                        Deliveries.Send(p, sign, c, cart, d.Id, len);
                         // Closes the horizontal group opened above before leaving the loop. The
                         // EndVertical after the loop still runs, so IMGUI's Begin and End calls
                         // stay balanced.

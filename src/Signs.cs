@@ -402,9 +402,8 @@ namespace BeastRoads
             // The board hangs near the top of the post, on its front side: the front is the
             // board's narrow horizontal axis, turned toward the side its lettering is on.
             Vector3 horiz = b.size.x < b.size.z ? Vector3.right : Vector3.forward;
-            // Despite its name, this is the board's thickness along horiz, the smaller of its x
-            // and z sizes.
-            float extX = Mathf.Abs(Vector3.Dot(b.size, horiz));
+            // The board's thickness along horiz, the smaller of its x and z sizes.
+            float thickness = Mathf.Abs(Vector3.Dot(b.size, horiz));
             float front = 1f;
             Sign engSign = part.GetComponent<Sign>();
             if (engSign != null && engSign.m_textWidget != null)
@@ -422,7 +421,7 @@ namespace BeastRoads
             // Worked example: post 2.2 high with radius 0.1, board 0.6 high (extents.y 0.3) and
             // 0.08 thick gives a board centre 1.8 up and 0.1 + 0.04 + 0.01 = 0.15 out along the
             // front.
-            Vector3 hangP = new Vector3(0f, postH - 0.1f - b.extents.y, 0f) + FrontLocal * (postR + extX * 0.5f + 0.01f);
+            Vector3 hangP = new Vector3(0f, postH - 0.1f - b.extents.y, 0f) + FrontLocal * (postR + thickness * 0.5f + 0.01f);
             // Subtracting the bounds centre puts the board box's centre at hangP rather than the
             // board's own origin.
             boardT.localPosition = hangP - b.center;
