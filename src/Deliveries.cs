@@ -40,8 +40,14 @@ namespace BeastRoads
         internal static readonly int RelRotKey = "BeastRoads_relRot".GetStableHashCode();
         static readonly int ArrivedAtKey = "BeastRoads_arrivedAt".GetStableHashCode();
 
-        internal static readonly FieldInfo AllZdos = AccessTools.Field(typeof(ZDOMan), "m_objectsByID");
+        static readonly FieldInfo AllZdos = AccessTools.Field(typeof(ZDOMan), "m_objectsByID");
         static readonly MethodInfo ServerPeer = AccessTools.Method(typeof(ZRoutedRpc), "GetServerPeerID");
+
+        // Every ZDO this peer holds, or null when the game's field is not found.
+        internal static Dictionary<ZDOID, ZDO> Zdos()
+        {
+            return AllZdos != null ? AllZdos.GetValue(ZDOMan.instance) as Dictionary<ZDOID, ZDO> : null;
+        }
 
         internal static GameObject Prefab()
         {
@@ -447,7 +453,7 @@ namespace BeastRoads
             string message;
             float seconds = 0f;
             Parcel parcel = null;
-            var zdos = AllZdos != null ? AllZdos.GetValue(ZDOMan.instance) as Dictionary<ZDOID, ZDO> : null;
+            var zdos = Zdos();
             ZDO beast = null;
             ZDO cart = null;
             ZDO old = null;

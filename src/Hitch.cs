@@ -422,7 +422,7 @@ namespace BeastRoads
         // stand hitched to nothing once back, so the id is cleared there.
         static void Release(long beast, long cart)
         {
-            var zdos = beast != 0 && Deliveries.AllZdos != null ? Deliveries.AllZdos.GetValue(ZDOMan.instance) as Dictionary<ZDOID, ZDO> : null;
+            var zdos = beast != 0 ? Deliveries.Zdos() : null;
             if (zdos == null) return;
             foreach (ZDO z in zdos.Values)
             {
